@@ -129,10 +129,8 @@ namespace OpenPop.EVDAZA
         [System.Runtime.InteropServices.ComVisible(true)]
         public void LoadX509CertificateDetail(string strData)
         {
-            // The condition is true for every string, so Subject always comes from the loaded
-            // certificate and strData is never used; calling this before a certificate is loaded
-            // throws because x509Cer is null.
-            Subject = ((strData == "") || (strData != "")) ? x509Cer.Subject : strData;
+            // An empty strData takes the subject of the loaded certificate.
+            Subject = (strData == "") ? x509Cer.Subject : strData;
             CertificateName = GetSelectedString(Subject, "CN=", "SERIALNUMBER=");
             // IndexOf returns 0 when the subject starts with "E=", so that case takes the branch
             // without an address and is parsed by its "PostalCode=" layout.
@@ -193,10 +191,8 @@ namespace OpenPop.EVDAZA
 
             if ((strData.Trim() != "") && (strData.Trim().Length > 0))
             {
-                // IndexOf returns -1 for a missing marker, and -1 is always below the length, so
-                // this check does not guard against absent markers; a missing "from" marker makes
-                // the start fromString.Length - 1 and cuts from the wrong place.
-                if (strData.IndexOf(fromString) < strData.Trim().Length && strData.IndexOf(TooString) < strData.Trim().Length)
+                // Only cut when both markers are present; otherwise "" is returned.
+                if (strData.IndexOf(fromString) >= 0 && strData.IndexOf(TooString) >= 0)
                 {
                     // For "CN=Asha,SERIALNUMBER=12", the start is 0 + 3 = 3 and the length is 8 -
                     // 3 = 5, which gives "Asha," and then "Asha" after the comma is replaced and
@@ -325,9 +321,8 @@ namespace OpenPop.EVDAZA
         [System.Runtime.InteropServices.ComVisible(true)]
         void BlankProperties()
         {
-            // Status is not reset here, so a value from an earlier load stays when the next
-            // subject does not set it.
             TotalCertificates=0;
+            Status = "";
             CertificateName = "";
             CertifyAuthority = "";
             RegistryAuthority = "";

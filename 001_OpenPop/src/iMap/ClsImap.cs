@@ -327,7 +327,7 @@ namespace OpenPop.iMap
             }
             else if (vmsgTop == true & msgTopCount <= msgCount)
             {
-                msgCountStart = msgCount - 1 - msgTopCount;
+                msgCountStart = msgCount - msgTopCount;
             }
             else if (vmsgTop == true & msgTopCount > msgCount)
             {
