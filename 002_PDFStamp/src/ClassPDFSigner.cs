@@ -59,7 +59,7 @@ namespace PDFStamp
                     PdfWriter writer = PdfWriter.GetInstance(document, new FileStream(FileSaveAs, FileMode.Create));
 
                     document.Open();
-                    document.SetPageSize(PageSize.LEDGER.Rotate());
+                    document.SetPageSize(PageSize.Ledger.Rotate());
 
                     PdfContentByte cb = writer.DirectContent;
 
@@ -82,7 +82,7 @@ namespace PDFStamp
                 }
                 catch (Exception Ex)
                 {
-                    if (Ex.Message == "Bad user Password")
+                    if (Ex.Message == "Bad user password")
                     {
                         FormPassword FormPassword = new FormPassword();
                         FormPassword.Text = "Open Password";
@@ -147,7 +147,7 @@ namespace PDFStamp
                 }
                 catch (Exception Ex)
                 {
-                    if (Ex.Message == "Bad user Password")
+                    if (Ex.Message == "Bad user password")
                     {
                         FormPassword FormPassword = new FormPassword();
                         FormPassword.Text = "Open Password";
@@ -332,11 +332,11 @@ namespace PDFStamp
 
             FileStream fout = new FileStream(SaveAs, FileMode.Create, FileAccess.Write);
             PdfStamper stp = PdfStamper.CreateSignature(reader, fout, '\0', null, true);
-            stp.MoreInfo = (Hashtable)this.MetaData.GetMetaData();
+            stp.MoreInfo = (System.util.INullValueDictionary<string, string>)this.MetaData.GetMetaData();
             stp.XmpMetadata = this.MetaData.GetStreamedMetaData();
             PdfSignatureAppearance sap = stp.SignatureAppearance;
 
-            sap.SetCrypto(null, this.TokenCertificate.Chain, null, PdfSignatureAppearance.WINCER_SIGNED);
+            sap.SetCrypto(null, this.TokenCertificate.Chain, null, PdfSignatureAppearance.WincerSigned);
 
             if (PInfo.Reason != "")
                 sap.Reason = PInfo.Reason;
@@ -617,7 +617,7 @@ namespace PDFStamp
                 layer.EndText();
             }
 
-            PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
+            PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
             dic.Date = new PdfDate(sap.SignDate);
             dic.Reason = sap.Reason;
             dic.Location = sap.Location;
@@ -626,9 +626,9 @@ namespace PDFStamp
             sap.CryptoDictionary = dic;
 
             int csize = 4000;
-            Hashtable exc = new Hashtable();
+            System.util.NullValueDictionary<PdfName, int> exc = new System.util.NullValueDictionary<PdfName, int>();
 
-            exc[PdfName.CONTENTS] = csize * 2 + 2;
+            exc[PdfName.Contents] = csize * 2 + 2;
 
             sap.PreClose(exc);
 
@@ -669,7 +669,7 @@ namespace PDFStamp
 
             System.Array.Copy(pk, 0, outc, 0, pk.Length);
 
-            dic2.Put(PdfName.CONTENTS, new PdfString(outc).SetHexWriting(true));
+            dic2.Put(PdfName.Contents, new PdfString(outc).SetHexWriting(true));
             sap.Close(dic2);
 
             fout.Close();
@@ -715,7 +715,7 @@ namespace PDFStamp
                 }
                 catch (Exception Ex)
                 {
-                    if (Ex.Message == "Bad user Password")
+                    if (Ex.Message == "Bad user password")
                     {
                         FormPassword FormPassword = new FormPassword();
                         FormPassword.Text = "Open Password";
@@ -898,13 +898,13 @@ namespace PDFStamp
 
             if (!(this.MetaData.Author == "" && this.MetaData.Title == "" && this.MetaData.Subject == "" && this.MetaData.Keywords == "" && this.MetaData.Creator == "" && this.MetaData.Producer == ""))
             {
-                stp.MoreInfo = (Hashtable)this.MetaData.GetMetaData();
+                stp.MoreInfo = (System.util.INullValueDictionary<string, string>)this.MetaData.GetMetaData();
                 stp.XmpMetadata = this.MetaData.GetStreamedMetaData();
             }
 
             PdfSignatureAppearance sap = stp.SignatureAppearance;
 
-            sap.SetCrypto(this.PFXCertificate.AsymmetricKeyParameter1, this.PFXCertificate.Chain, null, PdfSignatureAppearance.WINCER_SIGNED);
+            sap.SetCrypto(this.PFXCertificate.AsymmetricKeyParameter1, this.PFXCertificate.Chain, null, PdfSignatureAppearance.WincerSigned);
 
             if (PInfo.Reason != "")
                 sap.Reason = PInfo.Reason;
@@ -1185,6 +1185,7 @@ namespace PDFStamp
             }
 
             stp.Close();
+            fout.Close();
 
             return true;
         }
