@@ -1,10 +1,11 @@
 using System;
 using OpenPop.EVDAZA;
 using OpenPop.iMap;
+using PDFStamp;
 
 namespace Example
 {
-    // A caller of both libraries: cert <file.pfx> <password> | imap <host> <port> <user> <password>
+    // A caller of both libraries: cert, imap and sign (see Usage below)
     class Program
     {
         static int Main(String[] args)
@@ -37,7 +38,21 @@ namespace Example
                 imap.Disconnect();
                 return 0;
             }
-            Console.WriteLine("Usage: cert <file.pfx> <password> | imap <host> <port> <user> <password>");
+            if (args.Length == 5 && args[0] == "sign")
+            {
+                ClassPDFSigner signer = new ClassPDFSigner();
+                signer.OpenAs = args[1];
+                signer.SaveAs = args[2];
+                signer.PFXCertificate = new PDFStamp.PFXCertificate.Certificate(args[3], args[4]);
+                signer.MetaData = new PDFStamp.MetaData.ClassMetaData();
+                signer.PInfo = new PDFStamp.Parameters.ClassParameters();
+                signer.PInfo.isVisibleSign = signer.PInfo.isVisibleCertificateName = signer.PInfo.isVisibleDate = true;
+                signer.PInfo.SignatureHeading = "Digitally signed by";
+                signer.PInfo.rectangle = new iTextSharp.text.Rectangle(36, 36, 266, 96);
+                Console.WriteLine(signer.SignPFXStart() ? "Signed: " + args[2] : "Not signed.");
+                return 0;
+            }
+            Console.WriteLine("Usage: cert <file.pfx> <password> | imap <host> <port> <user> <password> | sign <in.pdf> <out.pdf> <file.pfx> <password>");
             return 2;
         }
     }
