@@ -146,6 +146,7 @@ namespace Security.Tests
         [InlineData("Intimation U/S 143(1) for PAN", "02/04/2026", "2025-2026", "Asha Rao", "ABCDE1234F", "ABCDE1234F_2025-26.pdf")]
         [InlineData("Income Tax Return for PAN", "08/04/2026", "2025-2026", " Ravi Kumar ", "PQRSX5678K", "itrv.pdf")]
         [InlineData("Non - Receipt of IT", "10/04/2026", "2024-2025", "Assess of KLMNO4321P", "KLMNO4321P", "reminder.pdf")]
+        [InlineData("Non - Receipt of ITR-V", "10/04/2026", "2024-2025", "Assess of KLMNO4321P", "KLMNO4321P", "reminder.pdf")]
         public void IncomeTaxMailsOfTheWindowAreHarvestedByTheNewRules(String rule, String date, String year, String letter, String pan, String attachment)
         {
             AssertOneRow(imap.GetMessagesArr_New("IT", MailboxFixture.Cpc, rule, new DateTime(2026, 4, 1), new DateTime(2026, 4, 12), download, false, 0), date, year, letter, pan, attachment);

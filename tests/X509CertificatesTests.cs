@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using OpenPop.EVDAZA;
@@ -8,14 +9,17 @@ using Xunit;
 
 namespace Security.Tests
 {
-    // Adds the test certificates to Mono's CurrentUser "MY" store and removes them afterwards.
+    // Adds the test certificates to Mono's CurrentUser "MY" store and removes them afterwards; dates read as in the US
+    // ("M/d/yyyy h:mm:ss tt"), where ravi's and kiran's from 5 March 2026 to 7 June 2028 have a one-digit month and day.
     public class X509CertificatesTests : IDisposable
     {
-        private readonly X509Certificate2[] added = { new X509Certificate2("data/asha.pfx", "secret"), new X509Certificate2("data/meera.pfx", "secret"), new X509Certificate2("data/ravi.pfx", "secret") };
+        private readonly X509Certificate2[] added = { new X509Certificate2("data/asha.pfx", "secret"), new X509Certificate2("data/meera.pfx", "secret"), new X509Certificate2("data/ravi.pfx", "secret"), new X509Certificate2("data/kiran.pfx", "secret") };
         private readonly int before = StoreCount();
+        private readonly CultureInfo culture = CultureInfo.CurrentCulture;
 
         public X509CertificatesTests()
         {
+            CultureInfo.CurrentCulture = new CultureInfo("en-US");
             using (X509Store store = new X509Store("MY", StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.ReadWrite);
@@ -25,6 +29,7 @@ namespace Security.Tests
 
         public void Dispose()
         {
+            CultureInfo.CurrentCulture = culture;
             using (X509Store store = new X509Store("MY", StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.ReadWrite);
@@ -66,6 +71,8 @@ namespace Security.Tests
             Assert.Equal("", certificates.Status);
             Assert.Equal("", certificates.RegistryAuthority);
             Assert.Equal("", certificates.CertifyAuthority);
+            Assert.Equal("3/5/2026", certificates.ValidFrom);
+            Assert.Equal("6/7/2028", certificates.ValidTo);
         }
 
         [Fact]
@@ -87,6 +94,15 @@ namespace Security.Tests
             Assert.Equal("Personal", certificates.Status);
             Assert.Equal("", certificates.Country);
             Assert.Equal("", certificates.EmailID);
+
+            // The address first, and only two OU= entries: the OU= fields and what follows them stay blank.
+            certificates = new X509Certificates();
+            certificates.LoadX509CertificateDetail("E=ravi@example.com, L=Mumbai, S=Maharashtra, OU=Class 3, OU=Individual, O=Example Traders, C=IN");
+            Assert.Equal("ravi@example.com", certificates.EmailID);
+            Assert.Equal("Mumbai", certificates.City);
+            Assert.Equal("Maharashtra", certificates.State);
+            Assert.Equal("", certificates.Status);
+            Assert.Equal("", certificates.Country);
         }
 
         [Fact]
@@ -103,6 +119,8 @@ namespace Security.Tests
             Assert.Equal("Test CA 2026", rows[meera, 4]);
             Assert.Equal("1002", rows[meera, 5]);
             Assert.Contains("Asha Rao", names);
+            int kiran = names.IndexOf("Kiran Shah");
+            Assert.Equal(new[] { "3/5/2026", "6/7/2028", "" }, new[] { rows[kiran, 2], rows[kiran, 3], rows[kiran, 4] });
         }
 
         [Fact]
@@ -111,7 +129,7 @@ namespace Security.Tests
             X509Certificates certificates = new X509Certificates();
             X509CertificateDetail[] details = certificates.GetX509Certificates("");
 
-            Assert.Equal(before + 2, certificates.TotalCertificates);
+            Assert.Equal(before + 3, certificates.TotalCertificates);
             X509CertificateDetail meera = details.Single(d => d != null && d.CertificateName == "Meera Iyer");
             Assert.Equal("Karnataka", meera.State);
             Assert.Equal("560001", meera.PinCode);
@@ -123,6 +141,11 @@ namespace Security.Tests
             Assert.Equal("Individual", asha.Status);
             Assert.Equal("Personal", asha.CertifyAuthority);
             Assert.Equal("1004", asha.SerialNo);
+            // Self-signed: the issuer has no OU=, so no certifying authority.
+            X509CertificateDetail kiran = details.Single(d => d != null && d.CertificateName == "Kiran Shah");
+            Assert.Equal("", kiran.CertifyAuthority);
+            Assert.Equal("600001", kiran.PinCode);
+            Assert.Equal("3/5/2026", kiran.ValidFrom);
         }
     }
 }

@@ -116,10 +116,10 @@ namespace OpenPop.EVDAZA
             BlankProperties();
             x509Cer = new System.Security.Cryptography.X509Certificates.X509Certificate(filename, password);
             this.LoadX509CertificateDetail(x509Cer.Subject);
-            // Only the first 10 characters of the date string are kept, so the time part is
-            // dropped; a string of 10 characters or fewer gives "".
-            ValidTo = (x509Cer.GetExpirationDateString().Length > 10) ? x509Cer.GetExpirationDateString().Substring(0, 10).Trim() : "";
-            ValidFrom = (x509Cer.GetEffectiveDateString().Length > 10) ? x509Cer.GetEffectiveDateString().Substring(0, 10).Trim() : "";
+            // Only the date part of the date string is kept, so the time part is dropped; a
+            // string of 10 characters or fewer gives "".
+            ValidTo = (x509Cer.GetExpirationDateString().Length > 10) ? DateTime.Parse(x509Cer.GetExpirationDateString()).ToShortDateString() : "";
+            ValidFrom = (x509Cer.GetEffectiveDateString().Length > 10) ? DateTime.Parse(x509Cer.GetEffectiveDateString()).ToShortDateString() : "";
             SerialNo = x509Cer.GetSerialNumberString();
             // The issuer text between "CN=" and "OU=" is used; any "=" left in it is turned into a
             // space before trimming.
@@ -132,19 +132,18 @@ namespace OpenPop.EVDAZA
             // An empty strData takes the subject of the loaded certificate.
             Subject = (strData == "") ? x509Cer.Subject : strData;
             CertificateName = GetSelectedString(Subject, "CN=", "SERIALNUMBER=");
-            // IndexOf returns 0 when the subject starts with "E=", so that case takes the branch
-            // without an address and is parsed by its "PostalCode=" layout.
-            if (Subject.IndexOf("E=") > 0)
+            // A subject with "E=" anywhere, at its start too, is parsed by the layout with an address.
+            if (Subject.IndexOf("E=") >= 0)
             {
                 EmailID = GetSelectedString(Subject, "E=", "L=").Replace(',',' ').Trim();
                 City = GetSelectedString(Subject, "L=", "S=").Replace(',', ' ').Trim();
                 State = GetSelectedString(Subject, "S=", "OU=").Replace(',', ' ').Trim();
                 int posStart = Subject.IndexOf("OU=");
                 int posNext = Subject.IndexOf("OU=", posStart + 3);
-                if (posNext > 0)
+                if (posNext > 0 && Subject.IndexOf("OU=", posNext + 3) > 0)
                 {
-                    // Status is the text between the second and third "OU=" markers, so a subject
-                    // with only two "OU=" entries makes the length negative and Substring throws.
+                    // Status is the text between the second and third "OU=" markers; a subject
+                    // with fewer than three "OU=" entries leaves it and the fields below blank.
                     Status = Subject.Substring(posNext + 3, Subject.IndexOf("OU=", posNext + 3) - (posNext + 3)).Replace(',', ' ').Trim();
                     posStart = posNext + 3;
                     posNext = Subject.IndexOf("OU=", posStart);
@@ -231,10 +230,9 @@ namespace OpenPop.EVDAZA
                     // The columns are 0 name, 1 subject, 2 valid from, 3 valid to, 4 issuer CN,
                     // and 5 serial number.
                     strDetails[totCertificates, 1] = x509Cer.Subject;
-                    // Unlike the file loader, this takes Substring(0, 10) without a length check
-                    // and throws on a date string shorter than 10 characters.
-                    strDetails[totCertificates, 2] = x509Cer.GetEffectiveDateString().Substring(0, 10).Trim();
-                    strDetails[totCertificates, 3] = x509Cer.GetExpirationDateString().Substring(0, 10).Trim();
+                    // Unlike the file loader, this takes the date part without a length check.
+                    strDetails[totCertificates, 2] = DateTime.Parse(x509Cer.GetEffectiveDateString()).ToShortDateString();
+                    strDetails[totCertificates, 3] = DateTime.Parse(x509Cer.GetExpirationDateString()).ToShortDateString();
                     strDetails[totCertificates, 4] = GetSelectedString(x509Cer.Issuer, "CN=", "OU=").Replace('=', ' ').Trim();
                     strDetails[totCertificates, 5] = x509Cer.GetSerialNumberString();
                     totCertificates += 1;
@@ -268,14 +266,14 @@ namespace OpenPop.EVDAZA
                     strDetails[totCertificates].CertificateName = GetSelectedString(x509Cer.Subject, "CN=", "SERIALNUMBER=");
                     strDetails[totCertificates].Subject = x509Cer.Subject;
                     strDetails[totCertificates].CertificateName = GetSelectedString(x509Cer.Subject, "CN=", "SERIALNUMBER=");
-                    if (x509Cer.Subject.IndexOf("E=") > 0)
+                    if (x509Cer.Subject.IndexOf("E=") >= 0)
                     {
                         strDetails[totCertificates].EmailID = GetSelectedString(x509Cer.Subject, "E=", "L=");
                         strDetails[totCertificates].City = GetSelectedString(x509Cer.Subject, "L=", "S=");
                         strDetails[totCertificates].State = GetSelectedString(x509Cer.Subject, "S=", "OU=");
                         int posStart = x509Cer.Subject.IndexOf("OU=");
                         int posNext = x509Cer.Subject.IndexOf("OU=", posStart + 3);
-                        if (posNext > 0)
+                        if (posNext > 0 && x509Cer.Subject.IndexOf("OU=", posNext + 3) > 0)
                         {
                             strDetails[totCertificates].Status = x509Cer.Subject.Substring(posNext + 3, x509Cer.Subject.IndexOf("OU=", posNext + 3) - (posNext + 3)).Replace(',', ' ').Trim();
                             posStart = posNext + 3;
@@ -300,13 +298,12 @@ namespace OpenPop.EVDAZA
                         strDetails[totCertificates].Country = x509Cer.Subject.Substring(x509Cer.Subject.IndexOf("C=") + 2, 2);
                         strDetails[totCertificates].Country = (strDetails[totCertificates].Country == "IN") ? "India" : "";
                         strDetails[totCertificates].EmailID = "";
-                        // This starts at "CN=" + 2, so the "=" stays in the text and the Replace
-                        // on "=" is what removes it.
-                        strDetails[totCertificates].CertifyAuthority = x509Cer.Issuer.Substring(x509Cer.Issuer.IndexOf("CN=") + 2, x509Cer.Issuer.IndexOf("OU=") - (x509Cer.Issuer.IndexOf("CN=") + 2)).Replace(',', ' ').Replace('=', ' ').Trim();
+                        // The issuer text between "CN=" and "OU=", "" when either is missing.
+                        strDetails[totCertificates].CertifyAuthority = GetSelectedString(x509Cer.Issuer, "CN=", "OU=").Replace('=', ' ').Trim();
                     }
 
-                    strDetails[totCertificates].ValidFrom = x509Cer.GetEffectiveDateString().Substring(0, 10).Trim();
-                    strDetails[totCertificates].ValidTo = x509Cer.GetExpirationDateString().Substring(0, 10).Trim();
+                    strDetails[totCertificates].ValidFrom = DateTime.Parse(x509Cer.GetEffectiveDateString()).ToShortDateString();
+                    strDetails[totCertificates].ValidTo = DateTime.Parse(x509Cer.GetExpirationDateString()).ToShortDateString();
                     strDetails[totCertificates].IssuerName = GetSelectedString(x509Cer.Issuer, "CN=", "OU=");
                     strDetails[totCertificates].SerialNo = x509Cer.GetSerialNumberString();
                     totCertificates += 1;

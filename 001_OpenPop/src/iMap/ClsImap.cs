@@ -348,7 +348,7 @@ namespace OpenPop.iMap
             }
             else
             {
-                subject_temp = "@" + Subject.ToLower();
+                subject_temp = Regex.Escape(Subject.ToLower());
             }
 
 
