@@ -17,6 +17,8 @@ namespace Security.Tests
     {
         private readonly String dir = Path.Combine(Path.GetTempPath(), "pdf-" + Guid.NewGuid().ToString("N"));
         private String prompt;
+        // A file of the user's own in a "temp" folder of their Documents.
+        private readonly String userFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "temp", Guid.NewGuid().ToString("N") + ".txt");
 
         public ClassPDFSignerTests()
         {
@@ -26,6 +28,7 @@ namespace Security.Tests
         public void Dispose()
         {
             Directory.Delete(dir, true);
+            File.Delete(userFile);
         }
 
         private String MakePdf(String name, int pages, String password)
@@ -56,6 +59,37 @@ namespace Security.Tests
                 MetaData = new ClassMetaData(),
                 PInfo = new ClassParameters { sigOnPage = mode, sigOnPageCustomizeNo = customize, isVisibleSign = true, rectangle = new Rectangle(36, 36, 236, 116) }
             };
+        }
+
+        private String MakeImage()
+        {
+            String image = Path.Combine(dir, "seal.png");
+            using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(40, 40))
+                bitmap.Save(image, System.Drawing.Imaging.ImageFormat.Png);
+            return image;
+        }
+
+        private void WriteUserFile()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(userFile));
+            File.WriteAllText(userFile, "mine");
+        }
+
+        // The content of every stream that draws an image and text: each image is drawn outside the text block.
+        private static void AssertImagesOutsideText(PdfReader reader)
+        {
+            int layers = 0;
+            for (int i = 1; i < reader.XrefSize; i++)
+            {
+                PrStream stream = reader.GetPdfObject(i) as PrStream;
+                String content = stream == null ? "" : Encoding.ASCII.GetString(PdfReader.GetStreamBytes(stream));
+                if (content.Contains("BT") && content.Contains(" Do"))
+                {
+                    Assert.True(content.LastIndexOf("ET") < content.IndexOf(" Do"), content);
+                    layers++;
+                }
+            }
+            Assert.NotEqual(0, layers);
         }
 
         // The pages that carry a signature, each checked to verify.
@@ -143,9 +177,7 @@ namespace Security.Tests
         [Fact]
         public void AVisiblePfxSignatureWithEveryDetailImageAndMetadata()
         {
-            String image = Path.Combine(dir, "seal.png");
-            using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(40, 40))
-                bitmap.Save(image, System.Drawing.Imaging.ImageFormat.Png);
+            String image = MakeImage();
             ClassPDFSigner signer = Signer(2, ClassParameters.SigOnPage.Last, "");
             signer.PInfo.Reason = "Approved";
             signer.PInfo.Location = "Pune";
@@ -177,9 +209,11 @@ namespace Security.Tests
         {
             ClassPDFSigner signer = Signer(2, ClassParameters.SigOnPage.Both, "");
             signer.SavePassword = "save456";
+            WriteUserFile();
 
             Assert.True(signer.SignPFXStart());
 
+            Assert.True(File.Exists(userFile));
             Assert.Throws<BadPasswordException>(() => new PdfReader(signer.SaveAs));
             Assert.Equal("1,2", SignedPages(new PdfReader(signer.SaveAs, Encoding.ASCII.GetBytes("save456"))));
         }
@@ -189,10 +223,16 @@ namespace Security.Tests
         {
             ClassPDFSigner signer = Signer(3, ClassParameters.SigOnPage.Customize, "1,3");
             signer.PInfo.isVisibleCertificateName = signer.PInfo.isVisibleSerialNo = signer.PInfo.isVisibleDistinguishedName = true;
+            signer.PInfo.isVisibleBackImage = true;
+            signer.PInfo.ImagePath = MakeImage();
+            signer.PInfo.ImageAlign = ClassParameters.imgAlign.Right;
+            WriteUserFile();
 
             Assert.True(signer.SignTokenStart());
 
+            Assert.True(File.Exists(userFile));
             Assert.Equal("1,3", SignedPages(new PdfReader(signer.SaveAs)));
+            AssertImagesOutsideText(new PdfReader(signer.SaveAs));
         }
 
         [Fact]
@@ -221,6 +261,10 @@ namespace Security.Tests
                 MemoryStream content = new MemoryStream();
                 part.Content.DecodeTo(content);
                 Assert.Equal(File.ReadAllBytes(attachment), content.ToArray());
+
+                // No attachments at all.
+                Assert.Equal("Send Successfully", new ClassPDFSigner().SendEMail("from@example.in", "127.0.0.1", "mailpw", server.Port.ToString(), "to@example.in", "Note", "Body", "", true));
+                Assert.Equal(2, Directory.GetFiles(Path.Combine(server.Maildir, "new")).Length);
             }
         }
 

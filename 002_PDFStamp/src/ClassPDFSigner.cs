@@ -121,7 +121,7 @@ namespace PDFStamp
             {
                 try
                 {
-                    tempPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\temp\\";
+                    tempPath = Path.GetTempPath() + "PDFStamp\\";
 
                     if (Directory.Exists(tempPath))
                         Directory.Delete(tempPath, true);
@@ -181,7 +181,7 @@ namespace PDFStamp
                     break;
                 case PDFStamp.Parameters.ClassParameters.SigOnPage.Both:
                     returnValue = true;
-                    tempPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\temp\\";
+                    tempPath = Path.GetTempPath() + "PDFStamp\\";
                     SaveAsSource = OpenAs;
 
                     System.IO.Directory.CreateDirectory(tempPath);
@@ -210,7 +210,7 @@ namespace PDFStamp
                     break;
                 case PDFStamp.Parameters.ClassParameters.SigOnPage.All:
                     returnValue = true;
-                    tempPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\temp\\";
+                    tempPath = Path.GetTempPath() + "PDFStamp\\";
                     SaveAsSource = OpenAs;
 
                     System.IO.Directory.CreateDirectory(tempPath);
@@ -243,7 +243,7 @@ namespace PDFStamp
                     if (PInfo.sigOnPageCustomizeNo.Contains("-") || PInfo.sigOnPageCustomizeNo.Contains(","))
                     {
                         returnValue = true;
-                        tempPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\temp\\";
+                        tempPath = Path.GetTempPath() + "PDFStamp\\";
                         SaveAsSource = OpenAs;
 
                         System.IO.Directory.CreateDirectory(tempPath);
@@ -258,14 +258,14 @@ namespace PDFStamp
 
                                 if (IntRange.Length <= 1)
                                 {
-                                    int page = Convert.ToInt16("0" + IntRange[0]);
+                                    int page = Convert.ToInt16("0" + IntRange[0].Trim());
                                     returnValue = returnValue && SignTokenStart(page, SaveAsSource, tempPath + "temp" + page.ToString() + ".pdf");
                                     SaveAsSource = tempPath + "temp" + page.ToString() + ".pdf";
                                 }
                                 else
                                 {
-                                    int startRange = Convert.ToInt16("0" + IntRange[0]);
-                                    int endRange = Convert.ToInt16("0" + IntRange[1]);
+                                    int startRange = Convert.ToInt16("0" + IntRange[0].Trim());
+                                    int endRange = Convert.ToInt16("0" + IntRange[1].Trim());
 
                                     for (int i = startRange; i <= endRange; i++)
                                     {
@@ -568,6 +568,8 @@ namespace PDFStamp
                     layer.ShowTextAligned(PdfContentByte.ALIGN_LEFT, DN, posX, posY, 0);
                 }
 
+                layer.EndText();
+
                 if (PInfo.isVisibleBackImage && PInfo.ImagePath != "" && !PInfo.isImageAsBackground && PInfo.ImageAlign != PDFStamp.Parameters.ClassParameters.imgAlign.Left)
                 {
                     posY = layer.Height;
@@ -613,8 +615,6 @@ namespace PDFStamp
                         layer.AddImage(img);
                     }
                 }
-
-                layer.EndText();
             }
 
             PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
@@ -689,7 +689,7 @@ namespace PDFStamp
             {
                 try
                 {
-                    tempPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\temp\\";
+                    tempPath = Path.GetTempPath() + "PDFStamp\\";
 
                     if (Directory.Exists(tempPath))
                         Directory.Delete(tempPath, true);
@@ -749,7 +749,7 @@ namespace PDFStamp
                     break;
                 case PDFStamp.Parameters.ClassParameters.SigOnPage.Both:
                     returnValue = true;
-                    tempPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\temp\\";
+                    tempPath = Path.GetTempPath() + "PDFStamp\\";
                     SaveAsSource = OpenAs;
 
                     System.IO.Directory.CreateDirectory(tempPath);
@@ -778,7 +778,7 @@ namespace PDFStamp
                     break;
                 case PDFStamp.Parameters.ClassParameters.SigOnPage.All:
                     returnValue = true;
-                    tempPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\temp\\";
+                    tempPath = Path.GetTempPath() + "PDFStamp\\";
                     SaveAsSource = OpenAs;
 
                     System.IO.Directory.CreateDirectory(tempPath);
@@ -807,7 +807,7 @@ namespace PDFStamp
                     if (PInfo.sigOnPageCustomizeNo.Contains("-") || PInfo.sigOnPageCustomizeNo.Contains(","))
                     {
                         returnValue = true;
-                        tempPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\temp\\";
+                        tempPath = Path.GetTempPath() + "PDFStamp\\";
                         SaveAsSource = OpenAs;
 
                         System.IO.Directory.CreateDirectory(tempPath);
@@ -822,14 +822,14 @@ namespace PDFStamp
 
                                 if (IntRange.Length <= 1)
                                 {
-                                    int page = Convert.ToInt16("0" + IntRange[0]);
+                                    int page = Convert.ToInt16("0" + IntRange[0].Trim());
                                     returnValue = returnValue && SignPFXStart(page, SaveAsSource, tempPath + "temp" + page.ToString() + ".pdf");
                                     SaveAsSource = tempPath + "temp" + page.ToString() + ".pdf";
                                 }
                                 else
                                 {
-                                    int startRange = Convert.ToInt16("0" + IntRange[0]);
-                                    int endRange = Convert.ToInt16("0" + IntRange[1]);
+                                    int startRange = Convert.ToInt16("0" + IntRange[0].Trim());
+                                    int endRange = Convert.ToInt16("0" + IntRange[1].Trim());
 
                                     for (int i = startRange; i <= endRange; i++)
                                     {
@@ -1239,7 +1239,7 @@ namespace PDFStamp
                 mail.Subject = Subject;
                 mail.Body = Message;
 
-                String[] files = Attachments.Split(',');
+                String[] files = Attachments.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                 for (byte mm = 0; mm < files.Length; mm++)
                     mail.Attachments.Add(new Attachment(files[mm].ToString()));
@@ -1260,6 +1260,11 @@ namespace PDFStamp
                     MessageBox.Show(errorMessage, ex.Message, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 
                 return errorMessage;
+            }
+            finally
+            {
+                mail.Dispose();
+                smtp.Dispose();
             }
 
             return "Send Successfully";
