@@ -10,7 +10,7 @@ using ImapX;
 namespace OpenPop.iMap
 {
     [ComVisible(true)]
-    [ClassInterfaceAttribute((short)ClassInterfaceType.AutoDual)]  
+    [ClassInterfaceAttribute(ClassInterfaceType.AutoDual)]  
     public class ClsImap  
     {    
         ImapClient _imapClient;
@@ -39,24 +39,22 @@ namespace OpenPop.iMap
                 int telem = 0; string[] folders; 
                 if (subFolderName == null)
                 {
-                    FolderCollection fc = new FolderCollection();
-                    fc = _imapClient.Folders;
+                    FolderCollection fc = _imapClient.Folders;
                     folders = new string[fc.Count];
                     foreach (ImapX.Folder f in fc)
                     {
-                        folders[telem] = f.Name.ToString();
+                        folders[telem] = f.Name;
                         telem++;
                     }
                     return folders;                    
                 }
                 else
                 {
-                    FolderCollection fc = new FolderCollection();
-                    fc = _imapClient.Folders[subFolderName].SubFolder;
+                    FolderCollection fc = _imapClient.Folders[subFolderName].SubFolder;
                     folders = new string[fc.Count];
                     foreach (ImapX.Folder f in fc)
                     {                        
-                            folders[telem] = f.Name.ToString();
+                            folders[telem] = f.Name;
                             telem++;                    
                     }
                     return folders;
@@ -112,7 +110,6 @@ namespace OpenPop.iMap
         [ComVisible(true)]
         public Message GetMessageHeaders(int messageNumber)
         {
-            _message = new Message();
             _message = _messageCollection[messageNumber];
             _message.ProcessHeader();
             return _message;
@@ -122,7 +119,6 @@ namespace OpenPop.iMap
         {
             try
             {
-                _message = new Message();
                 _message = _messageCollection[messageNumber];
                 _message.Process();
             return _message;
@@ -138,9 +134,8 @@ namespace OpenPop.iMap
             try
             {
                 Message msg = (Message)m;
-                string Temp = "";
-                Temp = msg.TextBody.TextData;
-                return Temp.Substring(Temp.IndexOf(FirstString) + FirstString.Length, Temp.IndexOf(SecondString) - Temp.IndexOf(FirstString) - FirstString.Length);
+                string body = msg.TextBody.TextData;
+                return body.Substring(body.IndexOf(FirstString) + FirstString.Length, body.IndexOf(SecondString) - body.IndexOf(FirstString) - FirstString.Length);
             }
             catch (Exception ex)
             {
@@ -151,9 +146,8 @@ namespace OpenPop.iMap
         {
             try
             {
-                string Temp = "";
-                Temp = m.TextBody.TextData;
-                return Temp.Substring(Temp.IndexOf(FirstString) + FirstString.Length + FirstExtSpace, Length);
+                string body = m.TextBody.TextData;
+                return body.Substring(body.IndexOf(FirstString) + FirstString.Length + FirstExtSpace, Length);
             }
             catch (Exception ex)
             {
@@ -177,15 +171,11 @@ namespace OpenPop.iMap
         {
             string fname= null;
             Message m = (Message)msg;
-            List<ImapX.Attachment> attach = new List<ImapX.Attachment>();
-           
-            attach = m.Attachments; 
-            foreach (ImapX.Attachment a in attach)
+            List<ImapX.Attachment> attach = m.Attachments; 
+            foreach (ImapX.Attachment atch in attach)
             {
-                if (((ImapX.Attachment)a) != null)
+                if (atch != null)
                 {
-                    ImapX.Attachment atch = (ImapX.Attachment)a;
-                    
                     if (!IsWithinFolder(FilePath, FilePath + "\\" + FileName + "_" + atch.FileName))
                     {
                         return false;
@@ -220,8 +210,8 @@ namespace OpenPop.iMap
             string subject_temp = Subject;
             string subject_temp2 = @"?Non-Receipt? of IT";
             string[,] MsgParam = new string[1000, 7]; int allcounter = 0;
-            ImapX.Message msg; string temp1 = null;
-            int temp2 = 0; string aname = null, atype = null, aletter = null, mailSubject = null;
+            ImapX.Message msg; string assessmentYear = null;
+            int row = 0; string pan = null, attachmentName = null, assessee = null, mailSubject = null;
             int msgCount = GetMessageCount(folderName);
             MessageCollection col = GetMessages(folderName);
 
@@ -231,7 +221,7 @@ namespace OpenPop.iMap
                 {
                     msg = col[i];
                     msg.ProcessHeader();
-                    DateTime cDate = Convert.ToDateTime(msg.Headers["Date"].ToString().Substring(0, msg.Headers["Date"].ToString().LastIndexOf(':') + 3 - 1));
+                    DateTime cDate = Convert.ToDateTime(msg.Headers["Date"].Substring(0, msg.Headers["Date"].LastIndexOf(':') + 3 - 1));
                     List<ImapX.MailAddress> sender = msg.From;
                     mailSubject = msg.Subject.ToLower();
                     if (Subject.ToLower() == "Non - Receipt of IT".ToLower())
@@ -254,46 +244,46 @@ namespace OpenPop.iMap
                             allcounter++;
                             if (Subject.ToLower() == "Non - Receipt of IT".ToLower() || Subject.ToLower() == "?Non-Receipt? of IT".ToLower())
                             {
-                                temp1 = GetSelectedString_WithinRowMessage(msg, "Assessment Year", 1, 7);
+                                assessmentYear = GetSelectedString_WithinRowMessage(msg, "Assessment Year", 1, 7);
                                 if (subject_temp.ToLower() == "Non - Receipt of IT".ToLower())
                                 {
-                                    aname = GetSelectedString_WithinRowMessage((object)msg, "you for PAN =", "with respect").Substring(3, 10);
+                                    pan = GetSelectedString_WithinRowMessage(msg, "you for PAN =", "with respect").Substring(3, 10);
                                 }
                                 else
                                 {
-                                    aname = GetSelectedString_WithinRowMessage((object)msg, "you for PAN =", "with respect").Substring(2, 10);
+                                    pan = GetSelectedString_WithinRowMessage(msg, "you for PAN =", "with respect").Substring(2, 10);
                                 }
-                                aletter = "Assess of " + aname;
+                                assessee = "Assess of " + pan;
                             }
                             else if (Subject.ToLower() == "Intimation U/S 143(1) for PAN".ToLower())
                             {
-                                temp1 = GetSelectedString_WithinRowMessage(msg, "Assessment Year =", 2, 7);
-                                aletter = GetSelectedString_WithinRowMessage(msg, "Dear ", 0, 50);
-                                if (aletter.IndexOf("Please find") > 0)
+                                assessmentYear = GetSelectedString_WithinRowMessage(msg, "Assessment Year =", 2, 7);
+                                assessee = GetSelectedString_WithinRowMessage(msg, "Dear ", 0, 50);
+                                if (assessee.IndexOf("Please find") > 0)
                                 {
-                                    aletter = aletter.Substring(0, aletter.IndexOf("Please find") - 1);
+                                    assessee = assessee.Substring(0, assessee.IndexOf("Please find") - 1);
                                 }
-                                aname = GetSelectedString_WithinRowMessage(msg, "for PAN ", 0, 10);
+                                pan = GetSelectedString_WithinRowMessage(msg, "for PAN ", 0, 10);
 
                             }
                             else if (Subject.ToLower() == "Income Tax Return for PAN".ToLower())
                             {
-                                temp1 = GetSelectedString_WithinRowMessage(msg, "Assessment =", 7, 7);
-                                aletter = GetSelectedString_WithinRowMessage((object)msg, "Mr / Ms / Messrs", "Please find");
-                                aname = GetSelectedString_WithinRowMessage(msg, "for PAN ", 0, 10);
+                                assessmentYear = GetSelectedString_WithinRowMessage(msg, "Assessment =", 7, 7);
+                                assessee = GetSelectedString_WithinRowMessage(msg, "Mr / Ms / Messrs", "Please find");
+                                pan = GetSelectedString_WithinRowMessage(msg, "for PAN ", 0, 10);
                             }
-                            if (temp1.Length <= 7)
-                            { temp1 = temp1.Replace("-", "-20"); }
-                            atype = msg.Attachments[0].FileName;
-                            MsgParam[temp2, 0] = allcounter.ToString();
-                            MsgParam[temp2, 1] = cDate.ToString("dd/MM/yyyy");
-                            MsgParam[temp2, 2] = temp1;
-                            MsgParam[temp2, 3] = aletter;
-                            MsgParam[temp2, 4] = aname;
-                            MsgParam[temp2, 5] = msg.Subject.ToString();
-                            MsgParam[temp2, 6] = atype;
-                            DownloadFile(msg, downloadPath, aname + "_" + temp1);
-                            temp2++;
+                            if (assessmentYear.Length <= 7)
+                            { assessmentYear = assessmentYear.Replace("-", "-20"); }
+                            attachmentName = msg.Attachments[0].FileName;
+                            MsgParam[row, 0] = allcounter.ToString();
+                            MsgParam[row, 1] = cDate.ToString("dd/MM/yyyy");
+                            MsgParam[row, 2] = assessmentYear;
+                            MsgParam[row, 3] = assessee;
+                            MsgParam[row, 4] = pan;
+                            MsgParam[row, 5] = msg.Subject;
+                            MsgParam[row, 6] = attachmentName;
+                            DownloadFile(msg, downloadPath, pan + "_" + assessmentYear);
+                            row++;
                         }
                     }
                     else if (cDate < fromdate)
@@ -314,8 +304,8 @@ namespace OpenPop.iMap
             string subject_temp2 = @".?Non\s?-\s?Receipt.? of IT";
 
             string[,] MsgParam = new string[1000, 7]; int allcounter = 0;
-            ImapX.Message msg; string temp1 = null;
-            int temp2 = 0; string aname = null, atype = null, aletter = null, mailSubject = null;
+            ImapX.Message msg; string assessmentYear = null;
+            int row = 0; string pan = null, attachmentName = null, assessee = null, mailSubject = null;
             int limit;
             int msgCountStart = 0, msgCount = GetMessageCount(folderName);
 
@@ -362,7 +352,7 @@ namespace OpenPop.iMap
                     msg = col[i];
                     msg.ProcessHeader();
 
-                    DateTime cDate = Convert.ToDateTime(msg.Headers["Date"].ToString().Substring(0, msg.Headers["Date"].ToString().LastIndexOf(':') + 3 - 1));
+                    DateTime cDate = Convert.ToDateTime(msg.Headers["Date"].Substring(0, msg.Headers["Date"].LastIndexOf(':') + 3 - 1));
 
                     List<ImapX.MailAddress> sender = msg.From;
                     mailSubject = msg.Subject.ToLower();
@@ -388,38 +378,38 @@ namespace OpenPop.iMap
                             // New - For Non - Receipt of ITR V of FY-2015-16              
                             if (mailSubject.Contains("Non-Receipt of ITR V".ToLower()) && SenderID.ToLower() == "itr_status@cpc.gov.in")
                             {
-                                temp1 = GetSelectedString_WithinRowMessage(msg, "Assessment", 9, 4);
-                                aname = msg.Attachments[0].FileName.Substring(msg.Attachments[0].FileName.IndexOf("-") + 1, 10);
-                                aletter = GetSelectedString_WithinRowMessage((object)msg, "Mr / Ms / Messrs", "Please find");
+                                assessmentYear = GetSelectedString_WithinRowMessage(msg, "Assessment", 9, 4);
+                                pan = msg.Attachments[0].FileName.Substring(msg.Attachments[0].FileName.IndexOf("-") + 1, 10);
+                                assessee = GetSelectedString_WithinRowMessage(msg, "Mr / Ms / Messrs", "Please find");
                             }
                             else if (mailSubject.Contains("Non - Receipt of IT".ToLower()) || mailSubject.Contains("?Non-Receipt? of IT".ToLower()))
                             {
                                 // Old - For Non - Receipt(?) of IT
-                                temp1 = GetSelectedString_WithinRowMessage(msg, "Assessment Year", 1, 7);
+                                assessmentYear = GetSelectedString_WithinRowMessage(msg, "Assessment Year", 1, 7);
                                 if (mailSubject.Contains("Non - Receipt of IT".ToLower()))
                                 {
-                                    aname = GetSelectedString_WithinRowMessage((object)msg, "you for PAN =", "with respect").Substring(3, 10);
+                                    pan = GetSelectedString_WithinRowMessage(msg, "you for PAN =", "with respect").Substring(3, 10);
                                 }
                                 else
                                 {
-                                    aname = GetSelectedString_WithinRowMessage((object)msg, "you for PAN =", "with respect").Substring(2, 10);
+                                    pan = GetSelectedString_WithinRowMessage(msg, "you for PAN =", "with respect").Substring(2, 10);
                                 }
-                                aletter = "Assess of " + aname;
+                                assessee = "Assess of " + pan;
 
                             }
                             else
                             {
-                                temp1 = GetSelectedString_WithinRowMessage(msg, "Assessment Year", 1, 7);
-                                aname = msg.Attachments[0].FileName.Substring(msg.Attachments[0].FileName.IndexOf("-") + 1, 10);
+                                assessmentYear = GetSelectedString_WithinRowMessage(msg, "Assessment Year", 1, 7);
+                                pan = msg.Attachments[0].FileName.Substring(msg.Attachments[0].FileName.IndexOf("-") + 1, 10);
                                 // Get Selected String within Messages Body
-                                aletter = GetSelectedString_WithinRowMessage((object)msg, "Mr / Ms / Messrs", "Please find");
+                                assessee = GetSelectedString_WithinRowMessage(msg, "Mr / Ms / Messrs", "Please find");
 
-                                if (aletter == null)
+                                if (assessee == null)
                                 {
 
-                                    aname = GetSelectedString_WithinRowMessage((object)msg, "you for PAN =", "with respect").Trim();
+                                    pan = GetSelectedString_WithinRowMessage(msg, "you for PAN =", "with respect").Trim();
 
-                                    aletter = "Assess of " + aname;
+                                    assessee = "Assess of " + pan;
                                 }
 
                             }
@@ -427,41 +417,41 @@ namespace OpenPop.iMap
                         }
                         else if (Subject.Contains("Intimation U/S 143(1) for PAN") && mailSubject.Contains("Intimation U/S 143(1) for PAN".ToLower()))
                         {
-                            temp1 = GetSelectedString_WithinRowMessage(msg, "Assessment Year =", 2, 7);
-                            aletter = GetSelectedString_WithinRowMessage(msg, "Dear ", 0, 50);
-                            if (aletter.IndexOf("Please find") > 0)
+                            assessmentYear = GetSelectedString_WithinRowMessage(msg, "Assessment Year =", 2, 7);
+                            assessee = GetSelectedString_WithinRowMessage(msg, "Dear ", 0, 50);
+                            if (assessee.IndexOf("Please find") > 0)
                             {
-                                aletter = aletter.Substring(0, aletter.IndexOf("Please find") - 1);
+                                assessee = assessee.Substring(0, assessee.IndexOf("Please find") - 1);
                             }
-                            aname = GetSelectedString_WithinRowMessage(msg, "for PAN ", 0, 10);
+                            pan = GetSelectedString_WithinRowMessage(msg, "for PAN ", 0, 10);
                         }
                         else if (Subject.Contains("Income Tax Return for PAN") && mailSubject.Contains("Income Tax Return for PAN".ToLower()))
                         {
-                            temp1 = GetSelectedString_WithinRowMessage(msg, "Assessment =", 7, 7);
-                            aletter = GetSelectedString_WithinRowMessage((object)msg, "Mr / Ms / Messrs", "Please find");
-                            aname = GetSelectedString_WithinRowMessage(msg, "for PAN ", 0, 10);
+                            assessmentYear = GetSelectedString_WithinRowMessage(msg, "Assessment =", 7, 7);
+                            assessee = GetSelectedString_WithinRowMessage(msg, "Mr / Ms / Messrs", "Please find");
+                            pan = GetSelectedString_WithinRowMessage(msg, "for PAN ", 0, 10);
                         }
-                        if (temp1.Length <= 7)
-                        { temp1 = temp1.Replace("-", "-20"); }
+                        if (assessmentYear.Length <= 7)
+                        { assessmentYear = assessmentYear.Replace("-", "-20"); }
 
-                        atype = msg.Attachments[0].FileName;
-                        MsgParam[temp2, 0] = allcounter.ToString();
-                        MsgParam[temp2, 1] = cDate.ToString("dd/MM/yyyy");
-                        MsgParam[temp2, 2] = temp1;
-                        if (aletter != null)
+                        attachmentName = msg.Attachments[0].FileName;
+                        MsgParam[row, 0] = allcounter.ToString();
+                        MsgParam[row, 1] = cDate.ToString("dd/MM/yyyy");
+                        MsgParam[row, 2] = assessmentYear;
+                        if (assessee != null)
                         {
-                            MsgParam[temp2, 3] = aletter.Replace("\n", "").Replace("\r", "").Replace(",", "");
+                            MsgParam[row, 3] = assessee.Replace("\n", "").Replace("\r", "").Replace(",", "");
                         }
                         else
                         {
-                            aletter = "";
+                            assessee = "";
                         }
-                        MsgParam[temp2, 4] = aname;
-                        MsgParam[temp2, 5] = msg.Subject.ToString();
-                        MsgParam[temp2, 6] = atype;
-                        DownloadFile(msg, downloadPath, aname + "_" + temp1);
-                        temp1 = "";
-                        temp2++;
+                        MsgParam[row, 4] = pan;
+                        MsgParam[row, 5] = msg.Subject;
+                        MsgParam[row, 6] = attachmentName;
+                        DownloadFile(msg, downloadPath, pan + "_" + assessmentYear);
+                        assessmentYear = "";
+                        row++;
 
                     }
                 }

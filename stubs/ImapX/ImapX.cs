@@ -75,10 +75,6 @@ namespace ImapX
 
     public class FolderCollection : List<Folder>
     {
-        public FolderCollection()
-        {
-        }
-
         internal FolderCollection(IEnumerable<IMailFolder> folders)
         {
             foreach (IMailFolder folder in folders)
