@@ -86,7 +86,7 @@ namespace PDFStamp
                     {
                         FormPassword FormPassword = new FormPassword();
                         FormPassword.Text = "Open Password";
-                        FormPassword.label2.Text = "'" + FileOpenAs.ToString().Substring(System.IO.Directory.GetParent(FileOpenAs.ToString()).FullName.Length + 1) + "' is protected. Please enter a document open password.";
+                        FormPassword.label2.Text = "'" + FileOpenAs.Substring(System.IO.Directory.GetParent(FileOpenAs).FullName.Length + 1) + "' is protected. Please enter a document open password.";
 
                         if (FormPassword.ShowDialog() == DialogResult.OK)
                         {
@@ -151,7 +151,7 @@ namespace PDFStamp
                     {
                         FormPassword FormPassword = new FormPassword();
                         FormPassword.Text = "Open Password";
-                        FormPassword.label2.Text = "'" + OpenAs.ToString().Substring(System.IO.Directory.GetParent(OpenAs.ToString()).FullName.Length + 1) + "' is protected. Please enter a document open password.";
+                        FormPassword.label2.Text = "'" + OpenAs.Substring(System.IO.Directory.GetParent(OpenAs).FullName.Length + 1) + "' is protected. Please enter a document open password.";
 
                         if (FormPassword.ShowDialog() == DialogResult.OK)
                         {
@@ -332,7 +332,7 @@ namespace PDFStamp
 
             FileStream fout = new FileStream(SaveAs, FileMode.Create, FileAccess.Write);
             PdfStamper stp = PdfStamper.CreateSignature(reader, fout, '\0', null, true);
-            stp.MoreInfo = (System.util.INullValueDictionary<string, string>)this.MetaData.GetMetaData();
+            stp.MoreInfo = this.MetaData.GetMetaData();
             stp.XmpMetadata = this.MetaData.GetStreamedMetaData();
             PdfSignatureAppearance sap = stp.SignatureAppearance;
 
@@ -421,7 +421,7 @@ namespace PDFStamp
                     if (font.Length == 2)
                     {
                         BaseFont bf = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, false);
-                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1].ToString())));
+                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1])));
                     }
                     else
                     {
@@ -441,7 +441,7 @@ namespace PDFStamp
                     if (font.Length == 2)
                     {
                         BaseFont bf = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, false);
-                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1].ToString())));
+                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1])));
                     }
                     else
                     {
@@ -461,7 +461,7 @@ namespace PDFStamp
                     if (font.Length == 2)
                     {
                         BaseFont bf = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, false);
-                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1].ToString())));
+                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1])));
                     }
                     else
                     {
@@ -487,7 +487,7 @@ namespace PDFStamp
                     if (font.Length == 2)
                     {
                         BaseFont bf = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, false);
-                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1].ToString())));
+                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1])));
                     }
                     else
                     {
@@ -507,7 +507,7 @@ namespace PDFStamp
                     if (font.Length == 2)
                     {
                         BaseFont bf = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, false);
-                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1].ToString())));
+                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1])));
                     }
                     else
                     {
@@ -527,7 +527,7 @@ namespace PDFStamp
                     if (font.Length == 2)
                     {
                         BaseFont bf = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, false);
-                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1].ToString())));
+                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1])));
                     }
                     else
                     {
@@ -553,8 +553,8 @@ namespace PDFStamp
 
                     if (font.Length == 2)
                     {
-                        BaseFont bf = BaseFont.CreateFont(font[0].ToString(), BaseFont.CP1252, false);
-                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1].ToString())));
+                        BaseFont bf = BaseFont.CreateFont(font[0], BaseFont.CP1252, false);
+                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1])));
                     }
                     else
                     {
@@ -638,7 +638,7 @@ namespace PDFStamp
             int read = 0;
             byte[] buff = new byte[8192];
 
-            while ((read = s.Read(buff, 0, 8192)) > 0)
+            while ((read = s.Read(buff, 0, buff.Length)) > 0)
                 sha.TransformBlock(buff, 0, read, buff, 0);
 
             sha.TransformFinalBlock(buff, 0, 0);
@@ -660,8 +660,6 @@ namespace PDFStamp
 
                 return false;
             }
-
-            String hexSignature = ConvertToString(pk);
 
             byte[] outc = new byte[csize];
 
@@ -719,7 +717,7 @@ namespace PDFStamp
                     {
                         FormPassword FormPassword = new FormPassword();
                         FormPassword.Text = "Open Password";
-                        FormPassword.label2.Text = "'" + OpenAs.ToString().Substring(System.IO.Directory.GetParent(OpenAs.ToString()).FullName.Length + 1) + "' is protected. Please enter a document open password.";
+                        FormPassword.label2.Text = "'" + OpenAs.Substring(System.IO.Directory.GetParent(OpenAs).FullName.Length + 1) + "' is protected. Please enter a document open password.";
 
                         if (FormPassword.ShowDialog() == DialogResult.OK)
                         {
@@ -898,13 +896,13 @@ namespace PDFStamp
 
             if (!(this.MetaData.Author == "" && this.MetaData.Title == "" && this.MetaData.Subject == "" && this.MetaData.Keywords == "" && this.MetaData.Creator == "" && this.MetaData.Producer == ""))
             {
-                stp.MoreInfo = (System.util.INullValueDictionary<string, string>)this.MetaData.GetMetaData();
+                stp.MoreInfo = this.MetaData.GetMetaData();
                 stp.XmpMetadata = this.MetaData.GetStreamedMetaData();
             }
 
             PdfSignatureAppearance sap = stp.SignatureAppearance;
 
-            sap.SetCrypto(this.PFXCertificate.AsymmetricKeyParameter1, this.PFXCertificate.Chain, null, PdfSignatureAppearance.WincerSigned);
+            sap.SetCrypto(this.PFXCertificate.PrivateKey, this.PFXCertificate.Chain, null, PdfSignatureAppearance.WincerSigned);
 
             if (PInfo.Reason != "")
                 sap.Reason = PInfo.Reason;
@@ -989,7 +987,7 @@ namespace PDFStamp
                     if (font.Length == 2)
                     {
                         BaseFont bf = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, false);
-                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1].ToString())));
+                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1])));
                     }
                     else
                     {
@@ -1009,7 +1007,7 @@ namespace PDFStamp
                     if (font.Length == 2)
                     {
                         BaseFont bf = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, false);
-                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1].ToString())));
+                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1])));
                     }
                     else
                     {
@@ -1029,7 +1027,7 @@ namespace PDFStamp
                     if (font.Length == 2)
                     {
                         BaseFont bf = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, false);
-                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1].ToString())));
+                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1])));
                     }
                     else
                     {
@@ -1055,7 +1053,7 @@ namespace PDFStamp
                     if (font.Length == 2)
                     {
                         BaseFont bf = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, false);
-                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1].ToString())));
+                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1])));
                     }
                     else
                     {
@@ -1075,7 +1073,7 @@ namespace PDFStamp
                     if (font.Length == 2)
                     {
                         BaseFont bf = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, false);
-                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1].ToString())));
+                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1])));
                     }
                     else
                     {
@@ -1095,7 +1093,7 @@ namespace PDFStamp
                     if (font.Length == 2)
                     {
                         BaseFont bf = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, false);
-                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1].ToString())));
+                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1])));
                     }
                     else
                     {
@@ -1121,8 +1119,8 @@ namespace PDFStamp
 
                     if (font.Length == 2)
                     {
-                        BaseFont bf = BaseFont.CreateFont(font[0].ToString(), BaseFont.CP1252, false);
-                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1].ToString())));
+                        BaseFont bf = BaseFont.CreateFont(font[0], BaseFont.CP1252, false);
+                        layer.SetFontAndSize(bf, Convert.ToSingle(Convert.ToDouble(font[1])));
                     }
                     else
                     {
@@ -1218,8 +1216,6 @@ namespace PDFStamp
                 return "This message has no subject.";
             }
 
-            mail = new MailMessage();
-
             smtp = new SmtpClient();
             smtp.Credentials = new System.Net.NetworkCredential(SenderMailID, Password);
             smtp.Port = Convert.ToInt32(PortNo);
@@ -1242,7 +1238,7 @@ namespace PDFStamp
                 String[] files = Attachments.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                 for (byte mm = 0; mm < files.Length; mm++)
-                    mail.Attachments.Add(new Attachment(files[mm].ToString()));
+                    mail.Attachments.Add(new Attachment(files[mm]));
 
                 AlternateView plainView = AlternateView.CreateAlternateViewFromString(Message, null, "text/html");
                 mail.IsBodyHtml = true;
@@ -1281,19 +1277,6 @@ namespace PDFStamp
             }
 
             return bytes;
-        }
-
-        private static string ConvertToString(byte[] cVal)
-        {
-            string byte2string = "";
-
-            for (int l = 0; l < cVal.Length; l++)
-            {
-                char x = (char)cVal[l];
-                byte2string += x;
-            }
-
-            return byte2string;
         }
     }
 }

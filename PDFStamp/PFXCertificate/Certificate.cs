@@ -13,7 +13,7 @@ namespace PDFStamp.PFXCertificate
     [ClassInterface(ClassInterfaceType.AutoDual)]
     public class Certificate
     {
-        public AsymmetricKeyParameter AsymmetricKeyParameter1;
+        public AsymmetricKeyParameter PrivateKey;
 
         public Org.BouncyCastle.X509.X509Certificate[] Chain;
 
@@ -28,7 +28,7 @@ namespace PDFStamp.PFXCertificate
             {
                 if (store.IsKeyEntry(alias))
                 {
-                    AsymmetricKeyParameter1 = store.GetKey(alias).Key;
+                    PrivateKey = store.GetKey(alias).Key;
                     X509CertificateEntry[] entries = store.GetCertificateChain(alias);
                     Chain = new Org.BouncyCastle.X509.X509Certificate[entries.Length];
 
